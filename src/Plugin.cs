@@ -18,7 +18,7 @@ using HarmonyLib;
 public sealed class Plugin : BaseUnityPlugin
 {
     /// <summary>
-    /// The GUID is also the Harmony id, so UnpatchSelf in OnDestroy removes only patches registered
+    /// The GUID is also the Harmony id, so UnpatchAll(PluginGuid) in OnDestroy removes only patches registered
     /// under it.
     /// </summary>
     public const string PluginGuid = "brivovel.beldevio.QuaroZa";
@@ -48,6 +48,6 @@ public sealed class Plugin : BaseUnityPlugin
 
     private void OnDestroy()
     {
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(PluginGuid);
     }
 }

@@ -1,6 +1,6 @@
 namespace Brivovel.DualMastery;
 
-using LitJson2;
+using LitJson;
 using UnityEngine;
 using System.Collections.Generic;
 using System.IO;

@@ -16,7 +16,7 @@ namespace Brivovel.DualMastery.Compatibility
     /// </summary>
     internal static class OdinHorseCompatibility
     {
-        private const string PluginGuid = "Kestrelwright.OdinHorse";
+        private const string PluginGuid = "Raelaziel.OdinHorse";
         private const string MountedAttacksTypeName = "OdinHorse.MountedAttacks";
         private const string JoustingLancePrefabName = "Rae_OdinLance";
 

@@ -1,5 +1,6 @@
 using Brivovel.DualMastery.Assets;
 using Brivovel.DualMastery.Compatibility;
+using Brivovel.DualMastery.Core;
 using HarmonyLib;
 using UnityEngine;
 
