@@ -26,8 +26,7 @@ namespace QuaroZa.Example
 
             BaseUnityPlugin plugin = World.Start(AppContext.BaseDirectory, mods);
             World.SetupLanguage(language);
-            Player player = World.Spawn();
-            Character dummy = Character.GetAllCharacters().First(c => c.name == "Training dummy");
+            Player player = World.Spawn(out Character dummy);
             Say("Ready. Commands: equip ITEM [alt], unequip ITEM, unequipall, hide, show, attack, secondary, die, mount, dismount, " +
                 "raiseskill NAME N, resetskill NAME, skills, set KEY VALUE, language NAME, status, quit.");
             Say("Items: " + string.Join(", ", player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name)) + ".");
@@ -95,7 +94,8 @@ namespace QuaroZa.Example
                     Hands(player);
                     Say($"Stamina {player.m_stamina:0.##}, eitr {player.m_eitr:0.##}, health {player.m_health:0.##}; " +
                         $"Dual Mastery {player.GetSkills().GetSkill((Skills.SkillType)874298)?.m_level ?? 0f:0.##}; dummy health {dummy.m_health:0.##}");
-                    Say($"Animator controller '{player.m_animator.runtimeAnimatorController.name}', speed {player.m_animator.speed:0.00}");
+                    Say($"Animator controller '{player.m_animator.runtimeAnimatorController.name}', speed {player.m_animator.speed:0.00}" +
+                        (player.m_visEquipment.m_leftItemInstance != null ? $"; off-hand item at {player.m_visEquipment.m_leftItemInstance.transform.localPosition}" : ""));
                     break;
                 default: Say("Unknown command or item: " + string.Join(" ", words)); break;
             }

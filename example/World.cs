@@ -49,12 +49,12 @@ namespace QuaroZa.Example
         }
 
         /// <summary>The local player, owned, with its animator, equipment and inventory, a camera and a training dummy.</summary>
-        public static Player Spawn()
+        public static Player Spawn(out Character dummy)
         {
             if (Console.instance == null) new GameObject("Console").AddComponent<Console>();
             GameCamera camera = new GameObject("Camera").AddComponent<GameCamera>();
             camera.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
-            Character dummy = new GameObject("Training dummy").AddComponent<Character>();
+            dummy = new GameObject("Training dummy").AddComponent<Character>();
             dummy.m_health = 1000f;
 
             var gameObject = new GameObject("Player");
@@ -102,6 +102,9 @@ namespace QuaroZa.Example
             yield return Item("Club", OneHanded, Skills.SkillType.Clubs, 28f, Swing(8f), null);
             yield return Item("Knife", OneHanded, Skills.SkillType.Knives, 18f, Swing(5f), null);
             yield return Item("Spear", OneHanded, Skills.SkillType.Spears, 32f, Swing(9f), null);
+            ItemDrop.ItemData lance = Item("Lance", OneHanded, Skills.SkillType.Polearms, 45f, Swing(12f), null);
+            lance.m_dropPrefab.name = "Rae_OdinLance";
+            yield return lance;
             yield return Item("Shield", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.Blocking, 0f, null, null);
             yield return Item("Torch", ItemDrop.ItemData.ItemType.Torch, Skills.SkillType.Clubs, 5f, Swing(5f), null);
             yield return Item("Battleaxe", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Axes, 60f,
@@ -132,11 +135,11 @@ namespace QuaroZa.Example
 
         /// <summary>
         /// Runs frames of 1/30 s until the player's attack has played out (at least one frame),
-        /// telling each change of the animator's clip and speed and of the weapons' trails.
+        /// telling the attack's first frame and each change of the animator's clip and speed and of the weapons' trails.
         /// </summary>
         public static void RunFrames(Player player, Action<string> tell = null)
         {
-            string last = Describe(player);
+            string last = player.m_currentAttack != null ? null : Describe(player);
             for (int frame = 0; frame == 0 || (player.m_currentAttack != null && frame < 600); frame++)
             {
                 Engine.RunFrame(1f / 30f);

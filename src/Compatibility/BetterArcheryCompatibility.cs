@@ -1,7 +1,4 @@
-using BepInEx.Bootstrap;
-using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace Brivovel.DualMastery.Compatibility
 {
@@ -72,53 +69,8 @@ namespace Brivovel.DualMastery.Compatibility
             // Set before discovery, so a failed lookup is not retried; the result holds for the
             // rest of the process.
             _initialized = true;
-            _installed = ResolvePluginAssembly() != null;
+            _installed = PluginAssemblyLocator.Resolve(PluginGuid, "BetterArchery", "Better Archery") != null;
             if (_installed) Plugin.Log.LogDebug("BetterArchery detected; bow animation ownership will be yielded.");
-        }
-
-        /// <summary>
-        /// Three passes, first match wins: exact plugin GUID, then a plugin key or name containing
-        /// the mod name, then any loaded assembly with that name.
-        /// </summary>
-        private static Assembly ResolvePluginAssembly()
-        {
-            try
-            {
-                if (Chainloader.PluginInfos.ContainsKey(PluginGuid))
-                {
-                    var info = Chainloader.PluginInfos[PluginGuid];
-                    if (info != null && info.Instance != null) return info.Instance.GetType().Assembly;
-                }
-            }
-            catch { }
-
-            foreach (KeyValuePair<string, BepInEx.PluginInfo> candidate in Chainloader.PluginInfos)
-            {
-                try
-                {
-                    string key = candidate.Key ?? string.Empty;
-                    string name = candidate.Value != null && candidate.Value.Metadata != null ? candidate.Value.Metadata.Name ?? string.Empty : string.Empty;
-                    if ((key.IndexOf("betterarchery", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                         name.IndexOf("BetterArchery", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                         name.IndexOf("Better Archery", StringComparison.OrdinalIgnoreCase) >= 0) &&
-                        candidate.Value != null && candidate.Value.Instance != null)
-                    {
-                        return candidate.Value.Instance.GetType().Assembly;
-                    }
-                }
-                catch { }
-            }
-
-            foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                try
-                {
-                    string name = asm.GetName().Name ?? string.Empty;
-                    if (name.IndexOf("BetterArchery", StringComparison.OrdinalIgnoreCase) >= 0) return asm;
-                }
-                catch { }
-            }
-            return null;
         }
     }
 }

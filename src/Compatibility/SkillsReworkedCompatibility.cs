@@ -1,6 +1,4 @@
-using BepInEx.Bootstrap;
 using System;
-using System.Collections.Generic;
 using System.Reflection;
 
 namespace Brivovel.DualMastery.Compatibility
@@ -86,12 +84,12 @@ namespace Brivovel.DualMastery.Compatibility
             // rest of the process.
             _initialized = true;
 
-            Assembly assembly = ResolvePluginAssembly();
+            Assembly assembly = PluginAssemblyLocator.Resolve(PluginGuid, "SkillsReworked", "Skills Reworked");
             if (assembly == null) return;
 
             try
             {
-                Type[] types = GetLoadableTypes(assembly);
+                Type[] types = PluginAssemblyLocator.GetLoadableTypes(assembly);
                 _isManagedMethod = FindStaticMethod(types, "IsManaged", typeof(bool),
                     new[] { typeof(Skills.SkillType) });
                 _tryGetLevelMethod = FindStaticMethod(types, "TryGetEffectiveSkillLevel", typeof(bool),
@@ -130,70 +128,6 @@ namespace Brivovel.DualMastery.Compatibility
                 }
             }
             return null;
-        }
-
-        /// <summary>
-        /// Three passes, first match wins: exact plugin GUID, then a plugin key or name containing
-        /// the mod name, then any loaded assembly with that name.
-        /// </summary>
-        private static Assembly ResolvePluginAssembly()
-        {
-            try
-            {
-                if (Chainloader.PluginInfos.ContainsKey(PluginGuid))
-                {
-                    var info = Chainloader.PluginInfos[PluginGuid];
-                    if (info != null && info.Instance != null) return info.Instance.GetType().Assembly;
-                }
-            }
-            catch { }
-
-            foreach (KeyValuePair<string, BepInEx.PluginInfo> candidate in Chainloader.PluginInfos)
-            {
-                try
-                {
-                    string key = candidate.Key ?? string.Empty;
-                    string name = candidate.Value != null && candidate.Value.Metadata != null ? candidate.Value.Metadata.Name ?? string.Empty : string.Empty;
-                    if ((key.IndexOf("SkillsReworked", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                         name.IndexOf("SkillsReworked", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                         name.IndexOf("Skills Reworked", StringComparison.OrdinalIgnoreCase) >= 0) &&
-                        candidate.Value != null && candidate.Value.Instance != null)
-                    {
-                        return candidate.Value.Instance.GetType().Assembly;
-                    }
-                }
-                catch { }
-            }
-
-            foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                try
-                {
-                    string name = asm.GetName().Name ?? string.Empty;
-                    if (name.IndexOf("SkillsReworked", StringComparison.OrdinalIgnoreCase) >= 0) return asm;
-                }
-                catch { }
-            }
-            return null;
-        }
-
-        private static Type[] GetLoadableTypes(Assembly assembly)
-        {
-            if (assembly == null) return new Type[0];
-            try { return assembly.GetTypes(); }
-            catch (ReflectionTypeLoadException ex)
-            {
-                // A partial load still yields usable types; the null slots are the types that
-                // failed to load.
-                Type[] loaded = ex.Types;
-                int count = 0;
-                for (int i = 0; i < loaded.Length; i++) if (loaded[i] != null) count++;
-                Type[] result = new Type[count];
-                int p = 0;
-                for (int i = 0; i < loaded.Length; i++) if (loaded[i] != null) result[p++] = loaded[i];
-                return result;
-            }
-            catch { return new Type[0]; }
         }
     }
 }

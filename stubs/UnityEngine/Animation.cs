@@ -49,12 +49,7 @@ namespace UnityEngine
 
         internal bool HasState(string trigger) => States.Any(s => s.Key == trigger);
 
-        internal AnimationClip ClipFor(string trigger)
-        {
-            foreach (var state in States)
-                if (state.Key == trigger) return Play(state.Value);
-            return null;
-        }
+        internal AnimationClip ClipFor(string trigger) => States.FirstOrDefault(s => s.Key == trigger).Value;
     }
 
     public sealed class AnimatorOverrideController : RuntimeAnimatorController
@@ -117,7 +112,7 @@ namespace UnityEngine
     {
         private RuntimeAnimatorController _controller;
         private string _state;
-        private AnimationClip _clip;
+        private AnimationClip _original;
         private float _time;
         private int _playId;
 
@@ -145,22 +140,28 @@ namespace UnityEngine
         {
             _playId++;
             _state = state;
-            _clip = _controller?.ClipFor(state);
+            _original = _controller?.ClipFor(state);
             _time = 0f;
         }
+
+        /// <summary>The state's clip, or its override: a changed override plays at once.</summary>
+        private AnimationClip Clip => _original == null ? null : _controller.Play(_original);
 
         public bool IsInTransition(int layerIndex) => false;
 
         public void GetCurrentAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips)
         {
             clips.Clear();
-            if (_clip != null) clips.Add(new AnimatorClipInfo(_clip, 1f));
+            if (Clip != null) clips.Add(new AnimatorClipInfo(Clip, 1f));
         }
 
         public void GetNextAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips) => clips.Clear();
 
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) =>
-            new AnimatorStateInfo(_state, _clip != null && _clip.length > 0f ? _time / _clip.length : 0f, _state == null);
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+        {
+            AnimationClip clip = Clip;
+            return new AnimatorStateInfo(_state, clip != null && clip.length > 0f ? _time / clip.length : 0f, _state == null);
+        }
 
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
 
@@ -170,12 +171,13 @@ namespace UnityEngine
         /// </summary>
         internal void Advance(float delta)
         {
-            if (_clip == null || delta <= 0f) return;
+            AnimationClip clip = Clip;
+            if (clip == null || delta <= 0f) return;
             int playId = _playId;
-            float length = Mathf.Max(_clip.length, 0.001f);
+            float length = Mathf.Max(clip.length, 0.001f);
             float from = _time, to = _time + delta;
             _time = to;
-            AnimationEvent[] events = _clip.m_events.OrderBy(e => e.time).ToArray();
+            AnimationEvent[] events = clip.m_events.OrderBy(e => e.time).ToArray();
             for (float cycle = _state == null ? Mathf.Floor(from / length) * length : 0f; cycle <= to; cycle += length)
             {
                 foreach (AnimationEvent animationEvent in events)

@@ -50,7 +50,7 @@ public class Character : MonoBehaviour
     public void Damage(Humanoid attacker, ItemDrop.ItemData weapon, Attack.AttackType attackType, float damage, float force, float stagger)
     {
         m_health = Mathf.Max(0f, m_health - damage);
-        System.Console.WriteLine($"{name} hit by {attacker.name}'s {weapon.m_shared.m_name} ({attackType}): damage {damage:0.###}, force {force:0.###}, stagger {stagger:0.###}; health {m_health:0.###}");
+        System.Console.WriteLine($"{name} hit by {attacker.name}'s {weapon.m_shared.m_name} ({attackType}, facing {attacker.transform.forward}): damage {damage:0.###}, force {force:0.###}, stagger {stagger:0.###}; health {m_health:0.###}");
     }
 }
 

@@ -144,7 +144,6 @@ public class Localization
     public void SetupLanguage(string language)
     {
         m_language = language;
-        m_translations.Clear();
         foreach (string file in m_languageFiles)
             LoadCSV(file, language);
     }
