@@ -108,26 +108,21 @@ namespace BepInEx.Configuration
 
         public string Section { get; }
         public string Key { get; }
-
-        public override string ToString() => Section + "." + Key;
     }
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType,
-            object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, ConfigDescription description)
         {
             ConfigFile = configFile;
             Definition = definition;
             SettingType = settingType;
-            DefaultValue = defaultValue;
             Description = description ?? new ConfigDescription(string.Empty, null);
         }
 
         public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public ConfigDescription Description { get; }
 
         /// <summary>Setting it clamps to the acceptable values, saves the file and, on a change, raises SettingChanged.</summary>
@@ -151,7 +146,7 @@ namespace BepInEx.Configuration
         private T _value;
 
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, typeof(T), defaultValue, description)
+            : base(configFile, definition, typeof(T), description)
         {
             _value = Clamp(defaultValue);
         }
@@ -188,18 +183,15 @@ namespace BepInEx.Configuration
         {
             Description = description ?? string.Empty;
             AcceptableValues = acceptableValues;
-            Tags = tags ?? Array.Empty<object>();
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -219,8 +211,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
     }
 
     public struct KeyboardShortcut
@@ -264,7 +254,6 @@ namespace BepInEx.Configuration
             {
                 case bool b: return b ? "true" : "false";
                 case float f: return f.ToString("R", CultureInfo.InvariantCulture);
-                case double d: return d.ToString("R", CultureInfo.InvariantCulture);
                 case KeyboardShortcut shortcut: return shortcut.Serialize();
                 case IFormattable formattable: return formattable.ToString(null, CultureInfo.InvariantCulture);
                 default: return value?.ToString() ?? string.Empty;

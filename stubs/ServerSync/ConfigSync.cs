@@ -12,10 +12,8 @@ namespace ServerSync
 
         public ConfigSync(string name)
         {
-            Name = name;
         }
 
-        public string Name { get; }
         public string DisplayName { get; set; }
         public string CurrentVersion { get; set; }
         public string MinimumRequiredVersion { get; set; }
@@ -55,9 +53,6 @@ namespace ServerSync
     {
         public SyncedConfigEntry(ConfigEntry<T> sourceConfig) : base(sourceConfig)
         {
-            SourceConfig = sourceConfig;
         }
-
-        public ConfigEntry<T> SourceConfig { get; }
     }
 }

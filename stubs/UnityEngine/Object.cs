@@ -37,7 +37,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object obj) => obj != null;
         public override bool Equals(object other) => other is Object o ? this == o : other is null && this == null;
         public override int GetHashCode() => _instanceId;
         public override string ToString() => name;
@@ -196,7 +195,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.m_children.IndexOf(this);
     }
