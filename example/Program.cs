@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
+using Brivovel.DualMastery.Compatibility;
 using UnityEngine;
 
 namespace QuaroZa.Example
@@ -94,8 +95,15 @@ namespace QuaroZa.Example
                     Hands(player);
                     Say($"Stamina {player.m_stamina:0.##}, eitr {player.m_eitr:0.##}, health {player.m_health:0.##}; " +
                         $"Dual Mastery {player.GetSkills().GetSkill((Skills.SkillType)874298)?.m_level ?? 0f:0.##}; dummy health {dummy.m_health:0.##}");
-                    Say($"Animator controller '{player.m_animator.runtimeAnimatorController.name}', speed {player.m_animator.speed:0.00}" +
+                    AnimatorOwnershipDecision owner = ExternalAnimationCompatibility.Resolve(player, false);
+                    Say($"Animator controller '{player.m_animator.runtimeAnimatorController.name}', speed {player.m_animator.speed:0.00}, " +
+                        $"owner {owner.Owner ?? "Dual Mastery"} ({owner.Mode})" +
                         (player.m_visEquipment.m_leftItemInstance != null ? $"; off-hand item at {player.m_visEquipment.m_leftItemInstance.transform.localPosition}" : ""));
+                    Transform back = player.m_visEquipment.m_backMelee;
+                    if (back.childCount > 0)
+                        Say("Back: " + string.Join(", ", Enumerable.Range(0, back.childCount).Select(back.GetChild)
+                            .Select(weapon => $"{weapon.name} at ({weapon.localPosition.x:0.000}, {weapon.localPosition.y:0.000}, " +
+                                $"{weapon.localPosition.z:0.000}) turned {weapon.localRotation}")));
                     break;
                 default: Say("Unknown command or item: " + string.Join(" ", words)); break;
             }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using BepInEx.Configuration;
 using Brivovel.DualMastery;
 using Brivovel.DualMastery.Configuration;
 using Brivovel.DualMastery.Progression;
@@ -65,17 +64,19 @@ namespace QuaroZa.Tests
             Assert.Contains(sync.ConfigEntries, e => e.BaseConfig == ModSettings.Enabled && e.SynchronizedConfig);
             Assert.Contains(sync.ConfigEntries, e => e.BaseConfig == ModSettings.OffhandSwapShortcut && !e.SynchronizedConfig);
 
-            string saved = Path.Combine(Game.Root, "saved.cfg");
+            // The example host reads the .cfg under its own folder, as the game does on start.
+            string saved = Path.Combine(System.AppContext.BaseDirectory, "BepInEx", "config", Plugin.PluginGuid + ".cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(saved));
             File.WriteAllText(saved, "[4 - Skill]\nPrimary Attack XP = 0.5\n[5 - Animation]\nPrimary Animation Speed = 9\n");
             try
             {
-                ModSettings.Bind(new ConfigFile(saved, false));
-                Assert.Equal(0.5f, ModSettings.PrimaryMasteryXp.Value);
-                Assert.Equal(5f, ModSettings.PrimaryAnimationSpeed.Value);
+                string[] blocks = Game.RunExample("", "equip IronSword", "equip BronzeSword", "attack", "status").Split("\n> ");
+                Assert.Contains("at speed 5.00", blocks[3]);
+                Assert.Contains("Dual Mastery 0.5;", blocks[4]);
             }
             finally
             {
-                ModSettings.Bind(Game.Plugin.Config);
+                File.Delete(saved);
             }
 
             Player player = Game.Pair(out _);

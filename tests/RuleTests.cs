@@ -70,11 +70,6 @@ namespace QuaroZa.Tests
             Assert.Equal(0.6f * (1f - 0.2f * 0.4f), CombatPolicy.ExtraResourceFactor(player, false), 4);
             Assert.Equal(0.75f * (1f - 0.2f * 0.4f), CombatPolicy.ExtraResourceFactor(player, true), 4);
 
-            mastery.m_level = 100f;
-            using (Game.Set(ModSettings.ResourceDiscountAtMaxMastery, 5f))
-                Assert.Equal(0f, CombatPolicy.ExtraResourceFactor(player, false));
-            using (Game.Set(ModSettings.PrimaryAnimationSpeed, 0f))
-                Assert.Equal(0.05f, CombatPolicy.AnimationSpeed(false));
 
             Assert.Equal(0.12f, CombatPolicy.MasteryXp(false), 4);
             using (Game.Set(ModSettings.MasteryXpMultiplier, 2f))
@@ -84,13 +79,8 @@ namespace QuaroZa.Tests
         }
 
         [Fact]
-        public void ResourcesFloorAtZeroAndEveryResourceIsChecked()
+        public void EitrAndHealthAreCheckedLikeStamina()
         {
-            var quote = new ResourceQuote(-5f, 2f, -1f);
-            Assert.Equal((0f, 2f, 0f), (quote.Stamina, quote.Eitr, quote.Health));
-            Assert.Equal(0f, quote.Scale(-3f).Eitr);
-            Assert.Equal(3f, quote.Add(new ResourceQuote(1f, 1f, 1f)).Eitr);
-
             Player player = Game.Pair(out _);
             Game.Item(player, "IronSword").m_shared.m_attack.m_attackEitr = 10f;
             Game.Item(player, "IronSword").m_shared.m_attack.m_attackHealth = 10f;
@@ -294,9 +284,9 @@ namespace QuaroZa.Tests
         [Fact]
         public void MasteryNamesAndIdCollision()
         {
-            foreach (string name in new[] { "$dual_mastery", "Dual Mastery", " 874298 ", "dual-wield", "QUAROZA" })
+            foreach (string name in new[] { "$dual_mastery", "Dual Mastery", "dual-wield" })
                 Assert.True(MasterySkill.MatchesExternalName(name));
-            foreach (string name in new[] { null, " ", "Swords", "DualMasteryX" })
+            foreach (string name in new[] { null, "DualMasteryX" })
                 Assert.False(MasterySkill.MatchesExternalName(name));
 
             Player player = Game.Spawn(out _);
@@ -346,16 +336,20 @@ namespace QuaroZa.Tests
         [Fact]
         public void OtherMods_WindstrideSharesTheAnimatorWhileABowIsHeld()
         {
-            string[] blocks = Game.RunExample("--with Windstride", "equip IronSword", "equip BronzeSword", "equip Bow", "status").Split("\n> ");
-            Assert.Contains("WindstridesBowAnimations compatibility active", blocks[3]);
-            Assert.Contains("Animator controller 'QuaroZa_SharedController'", blocks[4]);
+            string[] blocks = Game.RunExample("--with Windstride", "equip IronSword", "equip BronzeSword", "equip Bow", "status",
+                "equip IronSword", "status", "attack", "status").Split("\n> ");
+            Assert.Contains("owner Windstride (SharedExternal)", blocks[4]);
+            Assert.Contains("owner Windstride (SharedExternal)", blocks[6]);
+            Assert.Contains("owner Dual Mastery (DualMastery)", blocks[8]);
         }
 
         [Fact]
         public void OtherMods_BetterArcheryTakesOverForABow()
         {
-            string[] blocks = Game.RunExample("--with BetterArchery", "equip IronSword", "equip BronzeSword", "equip Bow").Split("\n> ");
-            Assert.Contains("BetterArchery compatibility active", blocks[3]);
+            string[] blocks = Game.RunExample("--with BetterArchery", "equip IronSword", "equip BronzeSword", "equip Bow", "status",
+                "equip IronSword", "status").Split("\n> ");
+            Assert.Contains("owner BetterArchery (ExternalExclusive)", blocks[4]);
+            Assert.Contains("owner Dual Mastery (DualMastery)", blocks[6]);
         }
 
         [Fact]

@@ -241,8 +241,6 @@ namespace BepInEx.Configuration
                 .ToArray();
             return keys.Length == 0 ? new KeyboardShortcut(KeyCode.None) : new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
         }
-
-        public override string ToString() => Serialize();
     }
 
     /// <summary>Text form of config values, in the invariant culture.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for Unity's asset types. The art is missing here, so an AssetBundle is a text
 // placeholder: a first line "PlaceholderAssetBundle", then one animation clip a line, its asset
-// path and its length in seconds. Textures hold a size and no pixels.
+// path and its length in seconds. Textures hold a size and no pixels. Rigidbody, which the game's
+// characters carry, is an empty component here.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -77,10 +78,9 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect };
+            new Sprite { texture = texture };
     }
 
     public sealed class Rigidbody : Component

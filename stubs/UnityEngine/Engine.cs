@@ -20,7 +20,6 @@ namespace UnityEngine
         {
             Behaviours.RemoveAll(b => b == null);
             Time.frameCount++;
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             foreach (Behaviour behaviour in Behaviours.ToArray())
@@ -37,7 +36,6 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; }
     }
 
     public static class Debug

@@ -59,8 +59,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> m_components = new List<Component>();
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -70,7 +68,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)m_components[0];
-        public GameObject gameObject => this;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -121,7 +118,6 @@ namespace UnityEngine
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
 
         public T GetComponentInParent<T>()
         {
@@ -196,6 +192,7 @@ namespace UnityEngine
         }
 
         public Transform GetChild(int index) => m_children[index];
+        public int childCount => m_children.Count;
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.m_children.IndexOf(this);
     }
 }
