@@ -91,15 +91,25 @@ public class JsonLoader
             // The file name becomes the language key, so "English.json" serves the language
             // "English".
             string fileName = Path.GetFileNameWithoutExtension(filePath);
-            string json = File.ReadAllText(filePath);
-
-            JsonData jsonData = JsonMapper.ToObject(json);
-            Dictionary<string, string> translationDictionary = new Dictionary<string, string>();
-            foreach (string key in jsonData.Keys)
+            Dictionary<string, string> translationDictionary;
+            try
             {
-                // Every value is stored through ToString, so non-string JSON values are kept as
-                // their text form.
-                translationDictionary[key] = jsonData[key].ToString();
+                string json = File.ReadAllText(filePath);
+
+                JsonData jsonData = JsonMapper.ToObject(json);
+                translationDictionary = new Dictionary<string, string>();
+                foreach (string key in jsonData.Keys)
+                {
+                    // Every value is stored through ToString, so non-string JSON values are kept as
+                    // their text form.
+                    translationDictionary[key] = jsonData[key].ToString();
+                }
+            }
+            catch (System.Exception ex)
+            {
+                // A file that is not a JSON object is skipped, and the other files still load.
+                Debug.Log("QuaroZa: " + "Error reading file: " + ex.Message);
+                translationDictionary = null;
             }
             if (translationDictionary != null)
             {

@@ -109,6 +109,7 @@ namespace QuaroZa.Tests
                 string folder = Path.Combine(Paths.ConfigPath, "QuaroZa-translation");
                 Assert.True(Directory.Exists(folder));
                 File.WriteAllText(Path.Combine(folder, "Klingon.json"), "{ \"skill_874298\": \"cha' nuH\" }");
+                File.WriteAllText(Path.Combine(folder, "Broken.json"), "{ \"skill_874298\": ");
                 new JsonLoader().loadJson();
             }
             finally

@@ -224,7 +224,11 @@ internal static class MasterySkillPatches
         }
 
         EnsureDefinition(__instance);
-        __instance.RaiseSkill(MasterySkill.Type, value);
+        var skill = __instance.GetSkill(MasterySkill.Type);
+        if (skill != null)
+        {
+            skill.m_level = Mathf.Clamp(skill.m_level + value, 0f, 100f);
+        }
         if (showMessage && Console.instance != null)
         {
             Console.instance.Print($"Dual Mastery raised by {value}");
