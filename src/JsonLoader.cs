@@ -85,7 +85,7 @@ public class JsonLoader
 
     private void LoadTranslations()
     {
-        int il = 0;
+        int loadedCount = 0;
         foreach (string filePath in jsonFilePath("Translation", "*.json"))
         {
             // The file name becomes the language key, so "English.json" serves the language
@@ -117,7 +117,7 @@ public class JsonLoader
                 // twice in one session fails on the first file.
                 BrivovelTranslator.translations.Add(fileName, translationDictionary);
                 Debug.Log("QuaroZa: " + "Json Files Language: " + fileName);
-                il++;
+                loadedCount++;
             }
             else
             {
@@ -125,6 +125,6 @@ public class JsonLoader
             }
         }
 
-        Debug.Log("QuaroZa: " + "Translation JsonFiles Loaded: " + il);
+        Debug.Log("QuaroZa: " + "Translation JsonFiles Loaded: " + loadedCount);
     }
 }
