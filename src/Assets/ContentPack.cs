@@ -358,7 +358,7 @@ namespace Brivovel.DualMastery.Assets
 
                 object result = method.Invoke(null, new object[] { texture, bytes, false });
                 // Only a boxed true counts as success.
-                return result is bool && (bool)result;
+                return result is bool loaded && loaded;
             }
             catch (Exception ex)
             {

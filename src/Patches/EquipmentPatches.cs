@@ -89,7 +89,7 @@ namespace Brivovel.DualMastery.Patches
         {
             __state = default;
             if (_normalizing || _handVisibilityDepth > 0 || _bulkUnequipDepth > 0 || _deathTransferDepth > 0 ||
-                __instance as Player is not { } player || !NetworkAuthority.IsOwner(player)) return;
+                __instance is not Player player || !NetworkAuthority.IsOwner(player)) return;
             if (!ModSettings.Enabled.Value) return;
             if (!PairedLoadout.IsSupportedWeapon(item))
                 AnimationControllerService.PrepareForNonPairedHandTransition(player);
@@ -240,7 +240,7 @@ namespace Brivovel.DualMastery.Patches
             // Skipped inside an equip, because that equip's postfix already reconciles every item
             // involved.
             if (_normalizing || _equipDepth > 0 || _handVisibilityDepth > 0 || _bulkUnequipDepth > 0 || _deathTransferDepth > 0 ||
-                __instance as Player is not { } player || !NetworkAuthority.IsOwner(player)) return;
+                __instance is not Player player || !NetworkAuthority.IsOwner(player)) return;
             __state.Player = player;
             __state.Item = item;
             __state.PreviousMain = player.m_rightItem;
