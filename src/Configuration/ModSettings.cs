@@ -19,8 +19,8 @@ internal static class ModSettings
     /// </summary>
     private static readonly ConfigSync Sync = new ConfigSync("brivovel.modauthor.QuaroZa")
     {
-        DisplayName = "QuaroZa",
-        CurrentVersion = "0.3.8",
+        DisplayName = Plugin.PluginName,
+        CurrentVersion = Plugin.PluginVersion,
         MinimumRequiredVersion = "0.3.8",
         ModRequired = true
     };

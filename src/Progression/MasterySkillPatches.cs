@@ -201,8 +201,7 @@ internal static class MasterySkillPatches
         {
             if (showMessage && Console.instance != null)
             {
-                // This text repeats NumericId literally and must change with it.
-                Console.instance.Print("Dual Mastery skill ID 874298 is occupied by another mod; command ignored.");
+                Console.instance.Print($"Dual Mastery skill ID {MasterySkill.NumericId} is occupied by another mod; command ignored.");
             }
             return false;
         }
@@ -254,7 +253,7 @@ internal static class MasterySkillPatches
         {
             if (Console.instance != null)
             {
-                Console.instance.Print("Dual Mastery skill ID 874298 is occupied by another mod; reset ignored.");
+                Console.instance.Print($"Dual Mastery skill ID {MasterySkill.NumericId} is occupied by another mod; reset ignored.");
             }
             return false;
         }
